@@ -224,12 +224,14 @@ public static class SyncPlanner
         }
 
         var normalized = PatchPaths.NormalizeRelative(file.Path);
+        var offset = 0L;
         foreach (var chunk in plannedChunks)
         {
-            // Every chunk must come from this same path; a chunk taken from another file means the
-            // bytes here differ.
+            // Every chunk must come from this same path at the offset it takes in the file; a
+            // chunk taken from another file or place means the bytes here differ.
             if (chunk.Source != ChunkSourceKind.LocalFile ||
                 chunk.Local is null ||
+                chunk.Local.Offset != offset ||
                 !string.Equals(
                     PatchPaths.NormalizeRelative(chunk.Local.RelativePath),
                     normalized,
@@ -237,6 +239,8 @@ public static class SyncPlanner
             {
                 return false;
             }
+
+            offset += chunk.UncompressedLength;
         }
 
         return true;
