@@ -1,3 +1,6 @@
+using System.Net.Http;
+using GameLauncher.Services;
+
 namespace GameLauncher;
 
 /// <summary>
@@ -10,6 +13,17 @@ public enum DownloadResumeKind
     Zip,
 }
 
+/// <summary>What the main window's one primary button does.</summary>
+public enum PrimaryAction
+{
+    None,
+    Install,
+    Update,
+    Play,
+    Retry,
+    Resume,
+}
+
 public enum LauncherStatus
 {
     Ready,
@@ -19,4 +33,295 @@ public enum LauncherStatus
     DownloadingUpdate,
     Paused,
     UpdatingLauncher,
+    Disabled,
+    Started,
+    Installing,
+    Updating,
+    Extracting,
+    Launching,
+}
+
+/// <summary>
+/// The launcher's one window: wires the UI-free services to the status line, progress, the primary
+/// button, the tray icon and the settings dialog.
+/// </summary>
+public partial class MainWindow : System.Windows.Window
+{
+    private readonly LauncherSettings settings;
+    private readonly UserSettingsStore userSettingsStore = new(UserSettingsStore.DefaultFilePath());
+    private readonly string defaultInstallRoot;
+    private readonly string installRoot;
+    private readonly GamePathResolver gamePathResolver;
+    private readonly GameInstaller gameInstaller;
+    private readonly UpdatePollService updatePollService;
+    private readonly System.Windows.Forms.NotifyIcon trayIcon;
+    private CancellationTokenSource? downloadCancellation;
+    private LauncherStatus currentStatus;
+    private string? errorMessage;
+    private bool lastWasUpdate;
+    private bool lastForceVerify;
+    private bool isExiting;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        var launcherDirectory = AppContext.BaseDirectory;
+        settings = LauncherSettings.Load(launcherDirectory);
+        defaultInstallRoot = new InstallPathResolver(launcherDirectory).InstallRoot;
+        installRoot = InstallDirectoryResolver.Resolve(defaultInstallRoot, userSettingsStore.Load().InstallDirectory);
+        gamePathResolver = new GamePathResolver(installRoot, settings.ClientFolder, settings.GameExecutable, launcherDirectory);
+
+        var httpClient = new HttpClient();
+        var patchClient = new PatchClient(httpClient, settings.PatchBaseUrl, settings.FallbackBaseUrl);
+        var updateChecker = new UpdateChecker(patchClient);
+        var archiveDownloader = new ArchiveDownloader(httpClient);
+        gameInstaller = new GameInstaller(
+            updateChecker,
+            patchClient,
+            new ChunkDownloader(patchClient, settings.MaxParallelDownloads),
+            installRoot,
+            settings.DiskSafetyMarginBytes);
+        updatePollService = new UpdatePollService(
+            updateChecker,
+            new LauncherSelfUpdater(patchClient, archiveDownloader, settings.LauncherArchiveUrl),
+            gameInstaller.StateStore,
+            new LauncherInstallStateStore(launcherDirectory),
+            gamePathResolver,
+            () => CanPoll(CurrentStatus),
+            Dispatcher,
+            settings.UpdatePollIntervalSeconds);
+        updatePollService.UpdateStateChanged += OnUpdateStateChanged;
+
+        trayIcon = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = "Game Launcher",
+            ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip()
+        };
+        trayIcon.ContextMenuStrip.Items.Add("Open", null, (_, _) => RestoreToForeground());
+        trayIcon.ContextMenuStrip.Items.Add("Exit", null, (_, _) => ExitLauncher());
+        trayIcon.DoubleClick += (_, _) => RestoreToForeground();
+
+        var pending = gameInstaller.ProgressStore.Load();
+        lastWasUpdate = pending.IsUpdate;
+        CurrentStatus = DownloadPauseResume.HasResumableWork(pending)
+            ? LauncherStatus.Paused
+            : gamePathResolver.GameExecutableExists() ? LauncherStatus.Ready : LauncherStatus.UpdateAvailable;
+        Loaded += (_, _) => updatePollService.Start();
+    }
+
+    public LauncherStatus CurrentStatus
+    {
+        get => currentStatus;
+        private set
+        {
+            currentStatus = value;
+            UpdateControls();
+        }
+    }
+
+    /// <summary>Shows, un-minimises and activates the window (also from the tray).</summary>
+    public void RestoreToForeground()
+    {
+        Show();
+        if (WindowState == System.Windows.WindowState.Minimized)
+        {
+            WindowState = System.Windows.WindowState.Normal;
+        }
+
+        Activate();
+    }
+
+    /// <summary>Polls only while idle: never while downloading, installing or paused.</summary>
+    private static bool CanPoll(LauncherStatus status) => status is LauncherStatus.Ready or LauncherStatus.UpdateAvailable
+        or LauncherStatus.Failed or LauncherStatus.Started or LauncherStatus.Disabled;
+
+    private static bool IsIdle(LauncherStatus status) => CanPoll(status) || status == LauncherStatus.Paused;
+
+    private void OnUpdateStateChanged(UpdatePollResult result)
+    {
+        if (result.Kind == UpdatePollResultKind.GameUpdateAvailable)
+        {
+            CurrentStatus = LauncherStatus.UpdateAvailable;
+        }
+        else if (result.Kind == UpdatePollResultKind.GameUpToDate)
+        {
+            CurrentStatus = LauncherStatus.Ready;
+        }
+    }
+
+    private void UpdateControls()
+    {
+        var installed = gamePathResolver.GameExecutableExists();
+        var action = PlayLaunchGate.GetPrimaryAction(currentStatus, installed, hasBlockingMismatch: false);
+        PrimaryButton.Content = action == PrimaryAction.None ? "Please wait" : action.ToString();
+        PrimaryButton.IsEnabled = action != PrimaryAction.None;
+        PauseButton.IsEnabled = DownloadPauseResume.CanPause(currentStatus);
+        StatusText.Text = currentStatus switch
+        {
+            LauncherStatus.Failed => errorMessage,
+            LauncherStatus.UpdateAvailable => installed ? "An update is available." : "The game is not installed.",
+            LauncherStatus.Paused => "Download paused.",
+            LauncherStatus.DownloadingGame or LauncherStatus.DownloadingUpdate => "Preparing the download...",
+            LauncherStatus.Installing or LauncherStatus.Updating => "Applying the files...",
+            LauncherStatus.Launching => "Starting the game...",
+            LauncherStatus.Started => "The game is running.",
+            _ => "Ready to play.",
+        };
+        if (!DownloadPauseResume.CanPause(currentStatus) && currentStatus != LauncherStatus.Installing
+            && currentStatus != LauncherStatus.Updating)
+        {
+            DownloadProgressBar.Visibility = System.Windows.Visibility.Collapsed;
+            DetailText.Text = string.Empty;
+        }
+
+        VersionText.Text = "Installed version: "
+            + (InstalledGameVersion.Read(gamePathResolver.ResolveGameExecutablePath()) ?? (installed ? "unknown" : "none"));
+    }
+
+    private void ShowProgress(DownloadProgressReport report) => Dispatcher.BeginInvoke(() =>
+    {
+        DownloadProgressBar.Visibility = System.Windows.Visibility.Visible;
+        DownloadProgressBar.Value = report.Percentage;
+        StatusText.Text = report.StatusText;
+        DetailText.Text = report.DetailText;
+    });
+
+    private async Task RunInstallAsync(bool isUpdate, bool forceVerify)
+    {
+        lastWasUpdate = isUpdate;
+        lastForceVerify = forceVerify;
+        downloadCancellation = new CancellationTokenSource();
+        CurrentStatus = isUpdate ? LauncherStatus.DownloadingUpdate : LauncherStatus.DownloadingGame;
+        try
+        {
+            await gameInstaller.InstallAsync(isUpdate, forceVerify, status => CurrentStatus = status, ShowProgress, downloadCancellation.Token);
+            CurrentStatus = LauncherStatus.Ready;
+        }
+        catch (OperationCanceledException)
+        {
+            CurrentStatus = LauncherStatus.Paused;
+        }
+        catch (Exception ex)
+        {
+            errorMessage = DownloadExceptionHelper.GetUserMessage(ex);
+            CurrentStatus = LauncherStatus.Failed;
+        }
+    }
+
+    private async void PrimaryButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        var installed = gamePathResolver.GameExecutableExists();
+        switch (PlayLaunchGate.GetPrimaryAction(currentStatus, installed, hasBlockingMismatch: false))
+        {
+            case PrimaryAction.Play:
+                Play();
+                break;
+            case PrimaryAction.Install:
+            case PrimaryAction.Update:
+                await RunInstallAsync(isUpdate: installed, forceVerify: false);
+                break;
+            case PrimaryAction.Retry:
+                await RunInstallAsync(lastWasUpdate, lastForceVerify);
+                break;
+            case PrimaryAction.Resume:
+                await ResumeAsync();
+                break;
+        }
+    }
+
+    private async Task ResumeAsync()
+    {
+        var pending = gameInstaller.ProgressStore.Load();
+        if (DownloadPauseResume.GetResumeKind(pending) == DownloadResumeKind.Chunk)
+        {
+            await RunInstallAsync(pending.IsUpdate, forceVerify: false);
+        }
+    }
+
+    private void PauseButton_Click(object sender, System.Windows.RoutedEventArgs e) => downloadCancellation?.Cancel();
+
+    private void Play()
+    {
+        CurrentStatus = LauncherStatus.Launching;
+        try
+        {
+            var exe = gamePathResolver.ResolveGameExecutablePath();
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
+            {
+                WorkingDirectory = System.IO.Path.GetDirectoryName(exe),
+                UseShellExecute = false
+            });
+            CurrentStatus = LauncherStatus.Started;
+        }
+        catch (Exception ex)
+        {
+            errorMessage = DownloadExceptionHelper.GetUserMessage(ex);
+            CurrentStatus = LauncherStatus.Failed;
+            return;
+        }
+
+        Close();
+    }
+
+    private void SettingsButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        var dialog = new SettingsWindow(
+            userSettingsStore,
+            new FileValidator(),
+            installRoot,
+            defaultInstallRoot,
+            settings.ClientFolder,
+            settings.GameExecutable,
+            IsIdle(CurrentStatus))
+        {
+            Owner = this
+        };
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+
+        if (dialog.RestartRequired)
+        {
+            Restart();
+        }
+        else if (dialog.RepairRequested)
+        {
+            _ = RunInstallAsync(isUpdate: true, forceVerify: true);
+        }
+    }
+
+    private void Restart()
+    {
+        System.Diagnostics.Process.Start(Environment.ProcessPath!, SingleInstanceGuard.RestartSwitch);
+        ExitLauncher();
+    }
+
+    private void ExitLauncher()
+    {
+        isExiting = true;
+        Close();
+        System.Windows.Application.Current.Shutdown();
+    }
+
+    /// <summary>
+    /// Closing hides to the tray when the user settings say so; otherwise the launcher stops its
+    /// services, pauses a running download and exits.
+    /// </summary>
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        if (!isExiting && userSettingsStore.Load().ShouldCloseToTray())
+        {
+            e.Cancel = true;
+            Hide();
+            trayIcon.Visible = true;
+            return;
+        }
+
+        updatePollService.Stop();
+        downloadCancellation?.Cancel();
+        trayIcon.Dispose();
+        base.OnClosing(e);
+    }
 }

@@ -22,11 +22,11 @@ public static class PlayLaunchGate
             case LauncherStatus.Started:
                 return true;
 
-            case LauncherStatus.UpdateRequired:
+            case LauncherStatus.UpdateAvailable:
             case LauncherStatus.Updating:
             case LauncherStatus.Installing:
             case LauncherStatus.Extracting:
-            case LauncherStatus.Error:
+            case LauncherStatus.Failed:
             case LauncherStatus.Launching:
                 return false;
 
@@ -43,6 +43,29 @@ public static class PlayLaunchGate
         // Only a Ready launcher swaps Play for Update; during Updating or Installing the flag is
         // ignored.
         return status == LauncherStatus.Ready && hasBlockingMismatch;
+    }
+
+    /// <summary>
+    /// The one primary button: Resume when paused, Retry after a failure, Install or Update when
+    /// offered, Play when the gate allows it and no mismatch blocks; otherwise none (busy).
+    /// </summary>
+    public static PrimaryAction GetPrimaryAction(LauncherStatus status, bool gameInstalled, bool hasBlockingMismatch)
+    {
+        switch (status)
+        {
+            case LauncherStatus.Paused:
+                return PrimaryAction.Resume;
+            case LauncherStatus.Failed:
+                return PrimaryAction.Retry;
+            case LauncherStatus.UpdateAvailable:
+                return gameInstalled ? PrimaryAction.Update : PrimaryAction.Install;
+        }
+
+        if (ShouldOfferClientUpdate(status, hasBlockingMismatch))
+            return PrimaryAction.Update;
+        if (!CanEnablePlay(status, gameInstalled, hasBlockingMismatch) || hasBlockingMismatch)
+            return PrimaryAction.None;
+        return gameInstalled ? PrimaryAction.Play : PrimaryAction.Install;
     }
 
     public static bool HasBlockingMismatch(IEnumerable<ServerStatusProbeResult>? servers)

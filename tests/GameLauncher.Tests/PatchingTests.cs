@@ -16,13 +16,13 @@ public class PatchingTests
         (string, string)[] after = [("Client/a.bin", Aaaa + Xxxx), ("Client/b.bin", "unchanged file.."), ("Client/sub/c.bin", Xxxx + "tail")];
         TestRelease.WriteFiles(root, before);
         PatchPaths.SaveCurrentManifest(root, TestRelease.Make(16, before).Manifest);
-        var (next, blobs) = TestRelease.Make(16, after);
+        var (next, published) = TestRelease.Make(16, after);
         var store = new ChunkStore(Path.Combine(TestRelease.NewFolder(), "chunks"));
 
         var plan = SyncPlanner.Plan(PatchPaths.TryLoadCurrentManifest(root), next, root, store);
         foreach (var chunk in plan.ChunksToFetch)
         {
-            store.Put(chunk.Hash, blobs[chunk.Hash]);
+            store.Put(chunk.Hash, TestRelease.Blob(published, chunk.Hash));
         }
 
         SyncApplier.Apply(plan, next, root, store);

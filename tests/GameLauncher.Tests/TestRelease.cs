@@ -1,47 +1,23 @@
-using System.IO.Compression;
-using System.Text;
+using PatchServer;
 using QuanoFen.Patching;
 
 namespace GameLauncher.Tests;
 
-/// <summary>Cuts files into chunks of a fixed size, Brotli-compressing each when that is smaller.</summary>
+/// <summary>Test data: folders of files, published through the patch server stand-in.</summary>
 internal static class TestRelease
 {
-    public static (PatchManifest Manifest, Dictionary<string, byte[]> Blobs) Make(int chunkSize, params (string Path, string Text)[] files)
+    /// <summary>Publishes the files in chunks of the given size; returns the manifest and the published folder.</summary>
+    public static (PatchManifest Manifest, string Published) Make(int chunkSize, params (string Path, string Text)[] files)
     {
-        var manifest = new PatchManifest { Commit = "test" };
-        var blobs = new Dictionary<string, byte[]>();
-        foreach (var (path, text) in files)
-        {
-            var data = Encoding.UTF8.GetBytes(text);
-            var entry = new FileEntry { Path = path, Length = data.Length, Hash = ContentHasher.Sha256Hex(data) };
-            for (var offset = 0; offset < data.Length; offset += chunkSize)
-            {
-                var piece = data[offset..Math.Min(data.Length, offset + chunkSize)];
-                var hash = ContentHasher.Sha256Hex(piece);
-                var index = manifest.Chunks.FindIndex(c => c.Hash == hash);
-                if (index < 0)
-                {
-                    var packed = new MemoryStream();
-                    using (var brotli = new BrotliStream(packed, CompressionLevel.Optimal, leaveOpen: true))
-                    {
-                        brotli.Write(piece);
-                    }
-
-                    var compressed = packed.Length < piece.Length;
-                    blobs[hash] = compressed ? packed.ToArray() : piece;
-                    manifest.Chunks.Add(new ChunkEntry { Hash = hash, UncompressedLength = piece.Length, StoredLength = compressed ? (int)packed.Length : null });
-                    index = manifest.Chunks.Count - 1;
-                }
-
-                entry.ChunkIndexes.Add(index);
-            }
-
-            manifest.Files.Add(entry);
-        }
-
-        return (manifest, blobs);
+        var source = NewFolder();
+        WriteFiles(source, files);
+        var published = NewFolder();
+        var pointer = ReleasePublisher.Publish(source, published, "test", chunkSize);
+        return (ManifestCodec.DeserializeGzip(File.ReadAllBytes(Path.Combine(published, pointer.ManifestKey))), published);
     }
+
+    public static byte[] Blob(string published, string hash) =>
+        File.ReadAllBytes(Path.Combine(published, ChunkKey.ObjectKey(hash)));
 
     public static void WriteFiles(string root, params (string Path, string Text)[] files)
     {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -110,7 +111,14 @@ public sealed class PatchClient
         if (string.IsNullOrWhiteSpace(pointer.ManifestSha256))
             return;
 
-        var actualHash = ContentHasher.Sha256Hex(gzipped);
+        // The pointer's hash is of the manifest JSON before gzip.
+        using var json = new MemoryStream();
+        using (var gzip = new GZipStream(new MemoryStream(gzipped), CompressionMode.Decompress))
+        {
+            gzip.CopyTo(json);
+        }
+
+        var actualHash = ContentHasher.Sha256Hex(json.ToArray());
         if (!actualHash.Equals(pointer.ManifestSha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Downloaded manifest SHA-256 does not match latest.json.");
     }

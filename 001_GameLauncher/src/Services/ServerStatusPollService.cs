@@ -93,7 +93,7 @@ public sealed class ServerStatusPollService
             {
                 // Servers are probed one after another, so a full refresh can take up to the
                 // timeout times the server count.
-                var probe = await ServerStatusQueryClient.QueryAsync(server, clientVersion, token: token);
+                var probe = await ServerStatusQueryClient.QueryAsync(server, clientVersion, cancellationToken: token);
                 results.Add(probe);
             }
 
