@@ -19,6 +19,8 @@ namespace GameLauncher
         public long DiskSafetyMarginBytes { get; set; } = 256L * 1024 * 1024;
         public int UpdatePollIntervalSeconds { get; set; } = 60;
         public string? LauncherArchiveUrl { get; set; }
+        public string? GameArchiveUrl { get; set; }
+        public double ArchiveExpansionFactor { get; set; } = 1.5;
 
         /// <summary>
         /// A missing file throws FileNotFoundException naming it, which App turns into a hint.

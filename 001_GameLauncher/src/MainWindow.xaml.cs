@@ -79,8 +79,9 @@ public partial class MainWindow : System.Windows.Window
             updateChecker,
             patchClient,
             new ChunkDownloader(patchClient, settings.MaxParallelDownloads),
+            archiveDownloader,
             installRoot,
-            settings.DiskSafetyMarginBytes);
+            settings);
         updatePollService = new UpdatePollService(
             updateChecker,
             new LauncherSelfUpdater(patchClient, archiveDownloader, settings.LauncherArchiveUrl),
@@ -107,7 +108,11 @@ public partial class MainWindow : System.Windows.Window
         CurrentStatus = DownloadPauseResume.HasResumableWork(pending)
             ? LauncherStatus.Paused
             : gamePathResolver.GameExecutableExists() ? LauncherStatus.Ready : LauncherStatus.UpdateAvailable;
-        Loaded += (_, _) => updatePollService.Start();
+        Loaded += (_, _) =>
+        {
+            updatePollService.Start();
+            _ = OfferArchiveUpdateAsync();
+        };
     }
 
     public LauncherStatus CurrentStatus
@@ -164,12 +169,13 @@ public partial class MainWindow : System.Windows.Window
             LauncherStatus.Paused => "Download paused.",
             LauncherStatus.DownloadingGame or LauncherStatus.DownloadingUpdate => "Preparing the download...",
             LauncherStatus.Installing or LauncherStatus.Updating => "Applying the files...",
+            LauncherStatus.Extracting => "Extracting the game...",
             LauncherStatus.Launching => "Starting the game...",
             LauncherStatus.Started => "The game is running.",
             _ => "Ready to play.",
         };
-        if (!DownloadPauseResume.CanPause(currentStatus) && currentStatus != LauncherStatus.Installing
-            && currentStatus != LauncherStatus.Updating)
+        if (!DownloadPauseResume.CanPause(currentStatus) && currentStatus is not (LauncherStatus.Installing
+            or LauncherStatus.Updating or LauncherStatus.Extracting))
         {
             DownloadProgressBar.Visibility = System.Windows.Visibility.Collapsed;
             DetailText.Text = string.Empty;
@@ -187,7 +193,35 @@ public partial class MainWindow : System.Windows.Window
         DetailText.Text = report.DetailText;
     });
 
-    private async Task RunInstallAsync(bool isUpdate, bool forceVerify)
+    private void ShowExtractProgress(ExtractProgressReport report) => Dispatcher.BeginInvoke(() =>
+    {
+        DownloadProgressBar.Visibility = System.Windows.Visibility.Visible;
+        DownloadProgressBar.Value = report.Percentage;
+        StatusText.Text = report.StatusText;
+        DetailText.Text = string.Empty;
+    });
+
+    /// <summary>Without a published pointer, an installed game is offered Update when its archive changed.</summary>
+    private async Task OfferArchiveUpdateAsync()
+    {
+        try
+        {
+            var installed = gamePathResolver.GameExecutableExists();
+            if (installed && await gameInstaller.NeedsArchiveUpdateAsync(installed, CancellationToken.None) && CanPoll(CurrentStatus))
+            {
+                CurrentStatus = LauncherStatus.UpdateAvailable;
+            }
+        }
+        catch (Exception)
+        {
+            // As with the update poll, an unreachable server changes nothing.
+        }
+    }
+
+    private Task RunInstallAsync(bool isUpdate, bool forceVerify) => RunAsync(isUpdate, forceVerify, token =>
+        gameInstaller.InstallAsync(isUpdate, forceVerify, status => CurrentStatus = status, ShowProgress, token, ShowExtractProgress));
+
+    private async Task RunAsync(bool isUpdate, bool forceVerify, Func<CancellationToken, Task> install)
     {
         lastWasUpdate = isUpdate;
         lastForceVerify = forceVerify;
@@ -195,7 +229,7 @@ public partial class MainWindow : System.Windows.Window
         CurrentStatus = isUpdate ? LauncherStatus.DownloadingUpdate : LauncherStatus.DownloadingGame;
         try
         {
-            await gameInstaller.InstallAsync(isUpdate, forceVerify, status => CurrentStatus = status, ShowProgress, downloadCancellation.Token);
+            await install(downloadCancellation.Token);
             CurrentStatus = LauncherStatus.Ready;
         }
         catch (OperationCanceledException)
@@ -204,7 +238,7 @@ public partial class MainWindow : System.Windows.Window
         }
         catch (Exception ex)
         {
-            errorMessage = DownloadExceptionHelper.GetUserMessage(ex);
+            errorMessage = DownloadExceptionHelper.GetUserMessage(ex, downloadPreserved: gameInstaller.CompleteArchiveKept);
             CurrentStatus = LauncherStatus.Failed;
         }
     }
@@ -233,9 +267,15 @@ public partial class MainWindow : System.Windows.Window
     private async Task ResumeAsync()
     {
         var pending = gameInstaller.ProgressStore.Load();
-        if (DownloadPauseResume.GetResumeKind(pending) == DownloadResumeKind.Chunk)
+        switch (DownloadPauseResume.GetResumeKind(pending))
         {
-            await RunInstallAsync(pending.IsUpdate, forceVerify: false);
+            case DownloadResumeKind.Chunk:
+                await RunInstallAsync(pending.IsUpdate, forceVerify: false);
+                break;
+            case DownloadResumeKind.Zip:
+                await RunAsync(pending.IsUpdate, false, token => gameInstaller.InstallFromArchiveAsync(
+                    pending.IsUpdate, status => CurrentStatus = status, ShowProgress, token, ShowExtractProgress));
+                break;
         }
     }
 

@@ -1,7 +1,10 @@
 // Stand-in for the launcher's patch server, to run on localhost:
-//   dotnet run --project stubs/PatchServer -- --root <served folder> [--publish <install-root folder> --commit <id>]
-// publishes the folder as the latest client release into the served folder, then serves it at
-// --url (default http://127.0.0.1:5080), the address appsettings.json names.
+//   dotnet run --project stubs/PatchServer -- --root <served folder> [--publish <install-root folder>
+//     --commit <id>] [--no-pointer true]
+// publishes the folder into the served folder as the latest client release (chunks, manifest,
+// pointer) and as the game archive; with --no-pointer the pointer is withdrawn, so the launcher
+// installs from the archive. Then serves the folder at --url (default http://127.0.0.1:5080), the
+// address appsettings.json names.
 using PatchServer;
 
 var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -14,7 +17,13 @@ var root = options.GetValueOrDefault("root", "patchroot");
 if (options.TryGetValue("publish", out var source))
 {
     var pointer = ReleasePublisher.Publish(source, root, options.GetValueOrDefault("commit", DateTime.UtcNow.ToString("yyyyMMddHHmmss")));
-    Console.WriteLine($"Published {source} as client release {pointer.Commit}.");
+    ReleasePublisher.PublishArchive(source, root);
+    Console.WriteLine($"Published {source} as client release {pointer.Commit} and as {ReleasePublisher.GameArchiveKey}.");
+}
+
+if (options.ContainsKey("no-pointer"))
+{
+    File.Delete(Path.Combine(root, QuanoFen.Patching.ManifestCodec.LatestPointerKey));
 }
 
 var app = await PatchFileServer.StartAsync(root, options.GetValueOrDefault("url", "http://127.0.0.1:5080"));

@@ -9,6 +9,19 @@ namespace PatchServer;
 public static class ReleasePublisher
 {
     public const int DefaultChunkSize = 1 << 20;
+    public const string GameArchiveKey = "client/archive/game.zip";
+
+    /// <summary>
+    /// Publishes <paramref name="sourceFolder"/> as a zip at <paramref name="key"/>, inside a
+    /// wrapper folder of the source folder's name, as real archives often have.
+    /// </summary>
+    public static void PublishArchive(string sourceFolder, string outputRoot, string key = GameArchiveKey)
+    {
+        var path = PatchPaths.CombineInstall(outputRoot, key);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Delete(path);
+        ZipFile.CreateFromDirectory(sourceFolder, path, CompressionLevel.Optimal, includeBaseDirectory: true);
+    }
 
     /// <summary>
     /// Publishes <paramref name="sourceFolder"/> (laid out as an install root) as the latest client

@@ -16,23 +16,38 @@ public class GameInstallerTests
 
         public Action<int>? OnChunkRequest { get; set; }
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        public string? LastRange { get; private set; }
+
+        /// <summary>When set, HEAD answers claim this length.</summary>
+        public long? HeadLength { get; set; }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
         {
             lock (Paths)
             {
                 Paths.Add(request.RequestUri!.AbsolutePath);
+                LastRange = request.Headers.Range?.ToString();
                 OnChunkRequest?.Invoke(Paths.Count(p => p.StartsWith("/chunks/")));
             }
 
-            return base.SendAsync(request, token);
+            var response = await base.SendAsync(request, token);
+            if (HeadLength is not null && request.Method == HttpMethod.Head)
+            {
+                response.Content.Headers.ContentLength = HeadLength;
+            }
+
+            return response;
         }
     }
 
     /// <summary>Wired as MainWindow wires it.</summary>
     internal static GameInstaller NewInstaller(string baseUrl, string root, HttpMessageHandler handler)
     {
-        var patchClient = new PatchClient(new HttpClient(handler), baseUrl, null);
-        return new GameInstaller(new UpdateChecker(patchClient), patchClient, new ChunkDownloader(patchClient, 1), root, 0);
+        var httpClient = new HttpClient(handler);
+        var patchClient = new PatchClient(httpClient, baseUrl, null);
+        var settings = new LauncherSettings { DiskSafetyMarginBytes = 0, GameArchiveUrl = baseUrl + "/" + ReleasePublisher.GameArchiveKey };
+        return new GameInstaller(new UpdateChecker(patchClient), patchClient, new ChunkDownloader(patchClient, 1),
+            new ArchiveDownloader(httpClient), root, settings);
     }
 
     [Fact]
