@@ -53,13 +53,13 @@ public partial class MainWindow : System.Windows.Window
     private readonly string installRoot;
     private readonly GamePathResolver gamePathResolver;
     private readonly GameInstaller gameInstaller;
+    private readonly LauncherSelfUpdater launcherSelfUpdater;
     private readonly UpdatePollService updatePollService;
     private readonly System.Windows.Forms.NotifyIcon trayIcon;
     private CancellationTokenSource? downloadCancellation;
     private LauncherStatus currentStatus;
     private string? errorMessage;
-    private bool lastWasUpdate;
-    private bool lastForceVerify;
+    private Func<Task>? retry;
     private bool isExiting;
 
     public MainWindow()
@@ -75,16 +75,24 @@ public partial class MainWindow : System.Windows.Window
         var patchClient = new PatchClient(httpClient, settings.PatchBaseUrl, settings.FallbackBaseUrl);
         var updateChecker = new UpdateChecker(patchClient);
         var archiveDownloader = new ArchiveDownloader(httpClient);
+        var chunkDownloader = new ChunkDownloader(patchClient, settings.MaxParallelDownloads);
         gameInstaller = new GameInstaller(
             updateChecker,
             patchClient,
-            new ChunkDownloader(patchClient, settings.MaxParallelDownloads),
+            chunkDownloader,
             archiveDownloader,
             installRoot,
             settings);
+        launcherSelfUpdater = new LauncherSelfUpdater(
+            patchClient,
+            archiveDownloader,
+            chunkDownloader,
+            settings.LauncherArchiveUrl,
+            launcherDirectory,
+            System.IO.Path.GetFileName(Environment.ProcessPath) ?? "GameLauncher.exe");
         updatePollService = new UpdatePollService(
             updateChecker,
-            new LauncherSelfUpdater(patchClient, archiveDownloader, settings.LauncherArchiveUrl),
+            launcherSelfUpdater,
             gameInstaller.StateStore,
             new LauncherInstallStateStore(launcherDirectory),
             gamePathResolver,
@@ -103,9 +111,7 @@ public partial class MainWindow : System.Windows.Window
         trayIcon.ContextMenuStrip.Items.Add("Exit", null, (_, _) => ExitLauncher());
         trayIcon.DoubleClick += (_, _) => RestoreToForeground();
 
-        var pending = gameInstaller.ProgressStore.Load();
-        lastWasUpdate = pending.IsUpdate;
-        CurrentStatus = DownloadPauseResume.HasResumableWork(pending)
+        CurrentStatus = DownloadPauseResume.HasResumableWork(gameInstaller.ProgressStore.Load())
             ? LauncherStatus.Paused
             : gamePathResolver.GameExecutableExists() ? LauncherStatus.Ready : LauncherStatus.UpdateAvailable;
         Loaded += (_, _) =>
@@ -153,6 +159,39 @@ public partial class MainWindow : System.Windows.Window
         {
             CurrentStatus = LauncherStatus.Ready;
         }
+        else if (result.Kind == UpdatePollResultKind.LauncherUpdateAvailable)
+        {
+            _ = UpdateLauncherAsync(result);
+        }
+    }
+
+    /// <summary>
+    /// Applies a launcher update, then starts the new launcher with the restart switch (it waits
+    /// for this instance to let go) and shuts down. A failure leaves the game as it was.
+    /// </summary>
+    private async Task UpdateLauncherAsync(UpdatePollResult result)
+    {
+        retry = () => UpdateLauncherAsync(result);
+        CurrentStatus = LauncherStatus.UpdatingLauncher;
+        try
+        {
+            if (result.Release is not null)
+            {
+                await launcherSelfUpdater.ApplyReleaseAsync(result.Release, ShowProgress, CancellationToken.None);
+            }
+            else
+            {
+                await launcherSelfUpdater.ApplyArchiveAsync(result.Remote!, ShowProgress, CancellationToken.None);
+            }
+        }
+        catch (Exception ex)
+        {
+            errorMessage = DownloadExceptionHelper.GetUserMessage(ex);
+            CurrentStatus = LauncherStatus.Failed;
+            return;
+        }
+
+        Restart();
     }
 
     private void UpdateControls()
@@ -170,12 +209,13 @@ public partial class MainWindow : System.Windows.Window
             LauncherStatus.DownloadingGame or LauncherStatus.DownloadingUpdate => "Preparing the download...",
             LauncherStatus.Installing or LauncherStatus.Updating => "Applying the files...",
             LauncherStatus.Extracting => "Extracting the game...",
+            LauncherStatus.UpdatingLauncher => "Updating the launcher...",
             LauncherStatus.Launching => "Starting the game...",
             LauncherStatus.Started => "The game is running.",
             _ => "Ready to play.",
         };
         if (!DownloadPauseResume.CanPause(currentStatus) && currentStatus is not (LauncherStatus.Installing
-            or LauncherStatus.Updating or LauncherStatus.Extracting))
+            or LauncherStatus.Updating or LauncherStatus.Extracting or LauncherStatus.UpdatingLauncher))
         {
             DownloadProgressBar.Visibility = System.Windows.Visibility.Collapsed;
             DetailText.Text = string.Empty;
@@ -223,8 +263,7 @@ public partial class MainWindow : System.Windows.Window
 
     private async Task RunAsync(bool isUpdate, bool forceVerify, Func<CancellationToken, Task> install)
     {
-        lastWasUpdate = isUpdate;
-        lastForceVerify = forceVerify;
+        retry = () => RunAsync(isUpdate, forceVerify, install);
         downloadCancellation = new CancellationTokenSource();
         CurrentStatus = isUpdate ? LauncherStatus.DownloadingUpdate : LauncherStatus.DownloadingGame;
         try
@@ -256,7 +295,7 @@ public partial class MainWindow : System.Windows.Window
                 await RunInstallAsync(isUpdate: installed, forceVerify: false);
                 break;
             case PrimaryAction.Retry:
-                await RunInstallAsync(lastWasUpdate, lastForceVerify);
+                await (retry?.Invoke() ?? RunInstallAsync(installed, forceVerify: false));
                 break;
             case PrimaryAction.Resume:
                 await ResumeAsync();

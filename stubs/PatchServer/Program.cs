@@ -1,9 +1,10 @@
 // Stand-in for the launcher's patch server, to run on localhost:
 //   dotnet run --project stubs/PatchServer -- --root <served folder> [--publish <install-root folder>
-//     --commit <id>] [--no-pointer true]
+//     --commit <id>] [--no-pointer true] [--launcher <launcher folder> --launcher-commit <id>]
 // publishes the folder into the served folder as the latest client release (chunks, manifest,
 // pointer) and as the game archive; with --no-pointer the pointer is withdrawn, so the launcher
-// installs from the archive. Then serves the folder at --url (default http://127.0.0.1:5080), the
+// installs from the archive. --launcher publishes a launcher folder as the launcher release and
+// as the launcher archive. Then serves the folder at --url (default http://127.0.0.1:5080), the
 // address appsettings.json names.
 using PatchServer;
 
@@ -19,6 +20,13 @@ if (options.TryGetValue("publish", out var source))
     var pointer = ReleasePublisher.Publish(source, root, options.GetValueOrDefault("commit", DateTime.UtcNow.ToString("yyyyMMddHHmmss")));
     ReleasePublisher.PublishArchive(source, root);
     Console.WriteLine($"Published {source} as client release {pointer.Commit} and as {ReleasePublisher.GameArchiveKey}.");
+}
+
+if (options.TryGetValue("launcher", out var launcher))
+{
+    var pointer = ReleasePublisher.Publish(launcher, root, options.GetValueOrDefault("launcher-commit", "1"), launcher: true);
+    ReleasePublisher.PublishArchive(launcher, root, ReleasePublisher.LauncherArchiveKey);
+    Console.WriteLine($"Published {launcher} as launcher release {pointer.Commit} and as {ReleasePublisher.LauncherArchiveKey}.");
 }
 
 if (options.ContainsKey("no-pointer"))

@@ -10,6 +10,7 @@ public static class ReleasePublisher
 {
     public const int DefaultChunkSize = 1 << 20;
     public const string GameArchiveKey = "client/archive/game.zip";
+    public const string LauncherArchiveKey = "launcher/archive/launcher.zip";
 
     /// <summary>
     /// Publishes <paramref name="sourceFolder"/> as a zip at <paramref name="key"/>, inside a
