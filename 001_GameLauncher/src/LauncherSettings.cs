@@ -18,6 +18,7 @@ namespace GameLauncher
         public int MaxParallelDownloads { get; set; } = 4;
         public long DiskSafetyMarginBytes { get; set; } = 256L * 1024 * 1024;
         public int UpdatePollIntervalSeconds { get; set; } = 60;
+        public int ServerPollIntervalSeconds { get; set; } = 15;
         public string? LauncherArchiveUrl { get; set; }
         public string? GameArchiveUrl { get; set; }
         public double ArchiveExpansionFactor { get; set; } = 1.5;

@@ -55,6 +55,8 @@ public partial class MainWindow : System.Windows.Window
     private readonly GameInstaller gameInstaller;
     private readonly LauncherSelfUpdater launcherSelfUpdater;
     private readonly UpdatePollService updatePollService;
+    private readonly ServerStatusPollService serverStatusPollService;
+    private IReadOnlyList<ServerStatusProbeResult> serverStatuses = Array.Empty<ServerStatusProbeResult>();
     private readonly System.Windows.Forms.NotifyIcon trayIcon;
     private CancellationTokenSource? downloadCancellation;
     private LauncherStatus currentStatus;
@@ -100,6 +102,22 @@ public partial class MainWindow : System.Windows.Window
             Dispatcher,
             settings.UpdatePollIntervalSeconds);
         updatePollService.UpdateStateChanged += OnUpdateStateChanged;
+        serverStatusPollService = new ServerStatusPollService(
+            Dispatcher,
+            System.IO.Path.Combine(launcherDirectory, "serverList.json"),
+            settings.ServerPollIntervalSeconds,
+            () => InstalledGameVersion.Read(gamePathResolver.ResolveGameExecutablePath()) ?? string.Empty);
+        serverStatusPollService.StatusesChanged += statuses =>
+        {
+            serverStatuses = statuses;
+            ServerList.ItemsSource = statuses;
+            UpdateControls();
+        };
+        serverStatusPollService.StatusTextChanged += text =>
+        {
+            ServerStatusText.Text = text;
+            ServerStatusText.Visibility = text is null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        };
 
         trayIcon = new System.Windows.Forms.NotifyIcon
         {
@@ -117,6 +135,7 @@ public partial class MainWindow : System.Windows.Window
         Loaded += (_, _) =>
         {
             updatePollService.Start();
+            serverStatusPollService.Start();
             _ = OfferArchiveUpdateAsync();
         };
     }
@@ -197,23 +216,26 @@ public partial class MainWindow : System.Windows.Window
     private void UpdateControls()
     {
         var installed = gamePathResolver.GameExecutableExists();
-        var action = PlayLaunchGate.GetPrimaryAction(currentStatus, installed, hasBlockingMismatch: false);
+        var mismatch = PlayLaunchGate.HasBlockingMismatch(serverStatuses);
+        var action = PlayLaunchGate.GetPrimaryAction(currentStatus, installed, mismatch);
         PrimaryButton.Content = action == PrimaryAction.None ? "Please wait" : action.ToString();
         PrimaryButton.IsEnabled = action != PrimaryAction.None;
         PauseButton.IsEnabled = DownloadPauseResume.CanPause(currentStatus);
-        StatusText.Text = currentStatus switch
-        {
-            LauncherStatus.Failed => errorMessage,
-            LauncherStatus.UpdateAvailable => installed ? "An update is available." : "The game is not installed.",
-            LauncherStatus.Paused => "Download paused.",
-            LauncherStatus.DownloadingGame or LauncherStatus.DownloadingUpdate => "Preparing the download...",
-            LauncherStatus.Installing or LauncherStatus.Updating => "Applying the files...",
-            LauncherStatus.Extracting => "Extracting the game...",
-            LauncherStatus.UpdatingLauncher => "Updating the launcher...",
-            LauncherStatus.Launching => "Starting the game...",
-            LauncherStatus.Started => "The game is running.",
-            _ => "Ready to play.",
-        };
+        StatusText.Text = PlayLaunchGate.ShouldOfferClientUpdate(currentStatus, mismatch)
+            ? PlayLaunchGate.FormatMismatchStatus(serverStatuses)
+            : currentStatus switch
+            {
+                LauncherStatus.Failed => errorMessage,
+                LauncherStatus.UpdateAvailable => installed ? "An update is available." : "The game is not installed.",
+                LauncherStatus.Paused => "Download paused.",
+                LauncherStatus.DownloadingGame or LauncherStatus.DownloadingUpdate => "Preparing the download...",
+                LauncherStatus.Installing or LauncherStatus.Updating => "Applying the files...",
+                LauncherStatus.Extracting => "Extracting the game...",
+                LauncherStatus.UpdatingLauncher => "Updating the launcher...",
+                LauncherStatus.Launching => "Starting the game...",
+                LauncherStatus.Started => "The game is running.",
+                _ => "Ready to play.",
+            };
         if (!DownloadPauseResume.CanPause(currentStatus) && currentStatus is not (LauncherStatus.Installing
             or LauncherStatus.Updating or LauncherStatus.Extracting or LauncherStatus.UpdatingLauncher))
         {
@@ -285,7 +307,7 @@ public partial class MainWindow : System.Windows.Window
     private async void PrimaryButton_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         var installed = gamePathResolver.GameExecutableExists();
-        switch (PlayLaunchGate.GetPrimaryAction(currentStatus, installed, hasBlockingMismatch: false))
+        switch (PlayLaunchGate.GetPrimaryAction(currentStatus, installed, PlayLaunchGate.HasBlockingMismatch(serverStatuses)))
         {
             case PrimaryAction.Play:
                 Play();
@@ -399,6 +421,7 @@ public partial class MainWindow : System.Windows.Window
         }
 
         updatePollService.Stop();
+        serverStatusPollService.Stop();
         downloadCancellation?.Cancel();
         trayIcon.Dispose();
         base.OnClosing(e);
