@@ -56,8 +56,8 @@ public partial class MainWindow : System.Windows.Window
     private readonly LauncherSelfUpdater launcherSelfUpdater;
     private readonly UpdatePollService updatePollService;
     private readonly ServerStatusPollService serverStatusPollService;
-    private IReadOnlyList<ServerStatusProbeResult> serverStatuses = Array.Empty<ServerStatusProbeResult>();
     private readonly System.Windows.Forms.NotifyIcon trayIcon;
+    private IReadOnlyList<ServerStatusProbeResult> serverStatuses = Array.Empty<ServerStatusProbeResult>();
     private CancellationTokenSource? downloadCancellation;
     private LauncherStatus currentStatus;
     private string? errorMessage;
