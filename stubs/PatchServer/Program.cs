@@ -1,7 +1,7 @@
 // Stand-in for the launcher's patch server, to run on localhost:
 //   dotnet run --project stubs/PatchServer -- --root <served folder> [--publish <install-root folder>
 //     --commit <id>] [--no-pointer true] [--launcher <launcher folder> --launcher-commit <id>]
-//     [--query-port 27016 --region EU --players 12 --server-version 0.1.0]
+//     [--query-port 27016 --region EU --players 12 --server-version <version, none by default>]
 // publishes the folder into the served folder as the latest client release (chunks, manifest,
 // pointer) and as the game archive; with --no-pointer the pointer is withdrawn, so the launcher
 // installs from the archive. --launcher publishes a launcher folder as the launcher release and
@@ -40,7 +40,7 @@ using var status = new StatusResponder(
     int.Parse(options.GetValueOrDefault("query-port", "27016")),
     options.GetValueOrDefault("region", "EU"),
     int.Parse(options.GetValueOrDefault("players", "12")),
-    options.GetValueOrDefault("server-version", "0.1.0"));
+    options.GetValueOrDefault("server-version", string.Empty));
 Console.WriteLine($"Answering status requests on UDP 127.0.0.1:{status.Port}");
 var app = await PatchFileServer.StartAsync(root, options.GetValueOrDefault("url", "http://127.0.0.1:5080"));
 Console.WriteLine($"Serving {Path.GetFullPath(root)} at {PatchFileServer.BaseUrl(app)}");
