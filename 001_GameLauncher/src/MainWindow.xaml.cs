@@ -255,12 +255,11 @@ public partial class MainWindow : System.Windows.Window
         DetailText.Text = report.DetailText;
     });
 
-    private void ShowExtractProgress(ExtractProgressReport report) => Dispatcher.BeginInvoke(() =>
+    private void ShowExtractProgress(ExtractProgressReport report) => ShowProgress(new DownloadProgressReport
     {
-        DownloadProgressBar.Visibility = System.Windows.Visibility.Visible;
-        DownloadProgressBar.Value = report.Percentage;
-        StatusText.Text = report.StatusText;
-        DetailText.Text = string.Empty;
+        Percentage = report.Percentage,
+        StatusText = report.StatusText,
+        DetailText = string.Empty
     });
 
     /// <summary>Without a published pointer, an installed game is offered Update when its archive changed.</summary>
@@ -280,12 +279,12 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
-    private Task RunInstallAsync(bool isUpdate, bool forceVerify) => RunAsync(isUpdate, forceVerify, token =>
+    private Task RunInstallAsync(bool isUpdate, bool forceVerify) => RunAsync(isUpdate, token =>
         gameInstaller.InstallAsync(isUpdate, forceVerify, status => CurrentStatus = status, ShowProgress, token, ShowExtractProgress));
 
-    private async Task RunAsync(bool isUpdate, bool forceVerify, Func<CancellationToken, Task> install)
+    private async Task RunAsync(bool isUpdate, Func<CancellationToken, Task> install)
     {
-        retry = () => RunAsync(isUpdate, forceVerify, install);
+        retry = () => RunAsync(isUpdate, install);
         downloadCancellation = new CancellationTokenSource();
         CurrentStatus = isUpdate ? LauncherStatus.DownloadingUpdate : LauncherStatus.DownloadingGame;
         try
@@ -334,7 +333,7 @@ public partial class MainWindow : System.Windows.Window
                 await RunInstallAsync(pending.IsUpdate, forceVerify: false);
                 break;
             case DownloadResumeKind.Zip:
-                await RunAsync(pending.IsUpdate, false, token => gameInstaller.InstallFromArchiveAsync(
+                await RunAsync(pending.IsUpdate, token => gameInstaller.InstallFromArchiveAsync(
                     pending.IsUpdate, status => CurrentStatus = status, ShowProgress, token, ShowExtractProgress));
                 break;
         }
