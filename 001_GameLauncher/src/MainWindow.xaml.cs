@@ -336,6 +336,10 @@ public partial class MainWindow : System.Windows.Window
                 await RunAsync(pending.IsUpdate, token => gameInstaller.InstallFromArchiveAsync(
                     pending.IsUpdate, status => CurrentStatus = status, ShowProgress, token, ShowExtractProgress));
                 break;
+            default:
+                // Paused before anything was recorded: start the same install or update again.
+                await (retry?.Invoke() ?? RunInstallAsync(gamePathResolver.GameExecutableExists(), forceVerify: false));
+                break;
         }
     }
 

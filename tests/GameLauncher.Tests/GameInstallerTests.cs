@@ -85,6 +85,32 @@ public class GameInstallerTests
     }
 
     [Fact]
+    public async Task ValidateFindsDamagedAndMissingFilesAndRepairRestoresThem()
+    {
+        var source = TestRelease.NewFolder();
+        TestRelease.WriteFiles(source, ("Client/Game.exe", Body), ("Client/data.txt", "level data"));
+        var served = TestRelease.NewFolder();
+        ReleasePublisher.Publish(source, served, "c1", chunkSize: 16);
+        await using var server = await PatchFileServer.StartAsync(served);
+        var root = TestRelease.NewFolder();
+        var installer = NewInstaller(PatchFileServer.BaseUrl(server), root, new RecordingHandler());
+        await installer.InstallAsync(false, false, _ => { }, null, CancellationToken.None);
+        TestRelease.WriteFiles(root, ("Client/Game.exe", Body.Replace("part 05", "PART 05")));
+        File.Delete(Path.Combine(root, "Client/data.txt"));
+
+        var damaged = new FileValidator().Validate(root, "Client", "Game.exe");
+
+        Assert.False(damaged.IsValid);
+        Assert.Equal(new[] { "Hash mismatch: Client/Game.exe", "Missing: Client/data.txt" }, damaged.Problems.Order());
+
+        await installer.InstallAsync(isUpdate: true, forceVerify: true, _ => { }, null, CancellationToken.None);
+
+        Assert.True(new FileValidator().Validate(root, "Client", "Game.exe").IsValid);
+        Assert.Equal(Body, File.ReadAllText(Path.Combine(root, "Client/Game.exe")));
+        Assert.Equal("level data", File.ReadAllText(Path.Combine(root, "Client/data.txt")));
+    }
+
+    [Fact]
     public async Task PatchClientFallsBackToTheMirrorAndRefusesAManifestOfAnotherHash()
     {
         var source = TestRelease.NewFolder();
