@@ -104,10 +104,7 @@ public sealed class GameInstaller
             InstalledAt = DateTime.UtcNow
         };
         StateStore.Save(state);
-        if (Directory.Exists(storeFolder))
-        {
-            Directory.Delete(storeFolder, recursive: true);
-        }
+        DeleteFolder(storeFolder);
 
         ProgressStore.Save(new DownloadProgress());
         return state;
@@ -195,7 +192,7 @@ public sealed class GameInstaller
         }
     }
 
-    private static void DeleteFolder(string path)
+    internal static void DeleteFolder(string path)
     {
         if (Directory.Exists(path))
         {

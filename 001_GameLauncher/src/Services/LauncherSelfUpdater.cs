@@ -96,10 +96,7 @@ public sealed class LauncherSelfUpdater
             ManifestSha256 = pointer.ManifestSha256,
             InstalledAt = DateTime.UtcNow
         });
-        if (Directory.Exists(storeFolder))
-        {
-            Directory.Delete(storeFolder, recursive: true);
-        }
+        GameInstaller.DeleteFolder(storeFolder);
     }
 
     /// <summary>Brings the launcher folder to the published launcher archive.</summary>
@@ -109,10 +106,7 @@ public sealed class LauncherSelfUpdater
         var progressStore = new DownloadProgressStore(Path.Combine(launcherDirectory, DownloadProgressFileName));
         await archiveDownloader.DownloadAsync(launcherArchiveUrl!, archivePath, remote, progressStore, isUpdate: true, onProgress, token);
         var extractPath = Path.Combine(launcherDirectory, ExtractFolderName);
-        if (Directory.Exists(extractPath))
-        {
-            Directory.Delete(extractPath, recursive: true);
-        }
+        GameInstaller.DeleteFolder(extractPath);
 
         await new ArchiveExtractor().ExtractAsync(archivePath, extractPath, null, token);
         var contentRoot = ArchiveContentRootResolver.Resolve(extractPath, launcherExecutable);
