@@ -32,8 +32,9 @@ namespace GameLauncher
 
             var fileLength = GetFileLength(destinationPath);
 
-            // A file at least as long as the remote one is kept and treated as finished.
-            if (fileLength >= remoteContentLength)
+            // A file exactly as long as the remote one is kept and treated as finished; a longer one
+            // is reset below.
+            if (fileLength == remoteContentLength)
             {
                 return remoteContentLength;
             }
@@ -47,8 +48,8 @@ namespace GameLauncher
             }
 
             // The file's real length takes priority over the saved count. For example, a 400-byte
-            // file of 1000 resumes at byte 400.
-            var startByte = fileLength > 0 ? fileLength : savedTotalRead;
+            // file of 1000 resumes at byte 400, and a missing or empty file starts at byte 0.
+            var startByte = fileLength;
 
             if (startByte < 0 || startByte >= remoteContentLength)
             {

@@ -24,15 +24,16 @@ namespace GameLauncher
             var folderName = launcherFolderName ?? DefaultLauncherFolderName;
 
             // Trailing separators are trimmed because GetFileName returns empty for a path ending
-            // in one.
+            // in one, and GetDirectoryName returns the folder itself.
+            var trimmedDirectory = LauncherDirectory.TrimEnd(
+                Path.DirectorySeparatorChar,
+                Path.AltDirectorySeparatorChar);
             if (string.Equals(
-                    Path.GetFileName(LauncherDirectory.TrimEnd(
-                        Path.DirectorySeparatorChar,
-                        Path.AltDirectorySeparatorChar)),
+                    Path.GetFileName(trimmedDirectory),
                     folderName,
                     StringComparison.OrdinalIgnoreCase))
             {
-                InstallRoot = Path.GetDirectoryName(LauncherDirectory) ?? LauncherDirectory;
+                InstallRoot = Path.GetDirectoryName(trimmedDirectory) ?? LauncherDirectory;
             }
             else
             {

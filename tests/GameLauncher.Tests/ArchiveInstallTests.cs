@@ -59,6 +59,12 @@ public class ArchiveInstallTests
         await installer.InstallFromArchiveAsync(false, _ => { }, null, CancellationToken.None);
         Assert.Null(handler.LastRange);
 
+        // A saved count with no partial file left starts the download over.
+        installer.ProgressStore.Save(1000, isPaused: true, etag);
+        await installer.InstallFromArchiveAsync(false, _ => { }, null, CancellationToken.None);
+        Assert.Null(handler.LastRange);
+        Assert.Equal(Body, File.ReadAllText(Path.Combine(root, "Client/Game.exe")));
+
         // The server's file is shorter than HEAD claims, so the ranged request gets 416.
         handler.HeadLength = bytes.Length + 1000;
         File.WriteAllBytes(partial, [.. bytes, .. new byte[10]]);

@@ -58,7 +58,10 @@ public class GameInstallerTests
         var served = TestRelease.NewFolder();
         ReleasePublisher.Publish(source, served, "c1", chunkSize: 16);
         await using var server = await PatchFileServer.StartAsync(served);
-        var root = TestRelease.NewFolder();
+        var games = TestRelease.NewFolder();
+        // Resolved as MainWindow resolves it from AppContext.BaseDirectory, which ends in a separator.
+        var root = new InstallPathResolver(Path.Combine(games, InstallPathResolver.DefaultLauncherFolderName) + Path.DirectorySeparatorChar).InstallRoot;
+        Assert.Equal(games, root);
         var handler = new RecordingHandler();
         var installer = NewInstaller(PatchFileServer.BaseUrl(server), root, handler);
 

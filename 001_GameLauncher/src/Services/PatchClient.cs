@@ -137,10 +137,12 @@ public sealed class PatchClient
         CancellationToken token,
         Action<int>? onBytesRead = null)
     {
+        var primaryBytes = 0;
         try
         {
             ActiveBaseUrl = primaryBaseUrl;
-            return await GetBytesFromAsync(primaryBaseUrl, relativeKey, token, onBytesRead).ConfigureAwait(false);
+            return await GetBytesFromAsync(primaryBaseUrl, relativeKey, token,
+                onBytesRead is null ? null : read => { primaryBytes += read; onBytesRead(read); }).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -152,6 +154,10 @@ public sealed class PatchClient
             if (fallbackBaseUrl is null)
                 throw;
 
+            // The bytes the primary already reported are taken back, so the fallback's full body
+            // is not counted on top of them.
+            if (primaryBytes > 0)
+                onBytesRead?.Invoke(-primaryBytes);
             ActiveBaseUrl = fallbackBaseUrl;
             return await GetBytesFromAsync(fallbackBaseUrl, relativeKey, token, onBytesRead).ConfigureAwait(false);
         }
