@@ -13,7 +13,7 @@ namespace GameLauncher
         /// </summary>
         public FileValidationResult Validate(string installRoot, string clientFolder, string gameExecutable)
         {
-            var manifest = PatchPaths.TryLoadCurrentManifest(installRoot, "currentManifest.json");
+            var manifest = PatchPaths.TryLoadCurrentManifest(installRoot, PatchPaths.CurrentManifestFileName);
             return Validate(installRoot, clientFolder, gameExecutable, manifest);
         }
 

@@ -41,7 +41,7 @@ namespace GameLauncher
                 return false;
             // Legacy three-part replies carry no version and yield an empty string, which
             // IsCompatible treats as compatible.
-            string serverVersion = parts.Length >= 4 ? (parts[3] ?? string.Empty).Trim() : string.Empty;
+            string serverVersion = parts.Length >= CurrentResponsePartCount ? (parts[3] ?? string.Empty).Trim() : string.Empty;
             data = new ServerStatusResponseData(region, playerCount, serverVersion);
             return true;
         }

@@ -32,7 +32,7 @@ public sealed class PatchClient
     }
 
     public Task<LatestPointer> FetchLatestAsync(CancellationToken token)
-        => FetchLatestAsync("client/releases/latest.json", token);
+        => FetchLatestAsync(ManifestCodec.LatestPointerKey, token);
 
     public async Task<LatestPointer> FetchLatestAsync(
         string pointerKey,

@@ -32,7 +32,7 @@ public static class ServerStatusQueryClient
         try
         {
             using var client = new UdpClient();
-            var requestBytes = Encoding.UTF8.GetBytes("STS_STATUS_REQUEST_V1");
+            var requestBytes = Encoding.UTF8.GetBytes(ServerStatusProtocol.RequestToken);
             await client.SendAsync(requestBytes, requestBytes.Length, entry.Host, entry.QueryPort);
 
             var receiveTask = client.ReceiveAsync();

@@ -18,7 +18,7 @@ public class UpdateChecker
         => patchClient.FetchLatestAsync(token);
 
     public Task<LatestPointer?> TryFetchLatestAsync(CancellationToken token = default)
-        => patchClient.TryFetchLatestAsync("client/releases/latest.json", token);
+        => patchClient.TryFetchLatestAsync(ManifestCodec.LatestPointerKey, token);
 
     /// <summary>
     /// Compares manifest hashes when both sides have one; otherwise falls back to the commit id.
