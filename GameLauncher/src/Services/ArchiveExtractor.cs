@@ -25,7 +25,7 @@ namespace GameLauncher.Services
         /// </summary>
         public long GetRequiredExtractionBytes(string archivePath)
         {
-            using var archive = System.IO.Compression.ZipFile.OpenRead(archivePath);
+            using var archive = ZipFile.OpenRead(archivePath);
             long total = 0;
             foreach (var e in archive.Entries)
                 total += e.Length;
@@ -36,7 +36,7 @@ namespace GameLauncher.Services
         private static void ExtractZipArchive(string zipPath, string extractToPath, Action<ExtractProgressReport>? onProgress, CancellationToken token)
         {
             Directory.CreateDirectory(extractToPath);
-            using var archive = System.IO.Compression.ZipFile.OpenRead(zipPath);
+            using var archive = ZipFile.OpenRead(zipPath);
             // Directory entries are skipped; their folders are created from file paths, so empty
             // folders are not recreated.
             var itemsToExtract = archive.Entries.Where(e => !IsZipDirectoryEntry(e)).ToArray();
@@ -75,7 +75,7 @@ namespace GameLauncher.Services
             }
         }
 
-        private static bool IsZipDirectoryEntry(System.IO.Compression.ZipArchiveEntry entry)
+        private static bool IsZipDirectoryEntry(ZipArchiveEntry entry)
         {
             if (string.IsNullOrEmpty(entry.Name) && (
                     entry.FullName.EndsWith("/", StringComparison.Ordinal) ||
