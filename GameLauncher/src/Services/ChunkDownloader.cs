@@ -122,10 +122,10 @@ public sealed class ChunkDownloader
             try
             {
                 await gate.WaitAsync(token);
-                byte[] compressedBytes;
+                byte[] storedBytes;
                 try
                 {
-                    compressedBytes = await patchClient.GetChunkAsync(
+                    storedBytes = await patchClient.GetChunkAsync(
                         chunk.Hash,
                         token,
                         n =>
@@ -142,8 +142,8 @@ public sealed class ChunkDownloader
                 }
 
                 byte[] decoded = chunk.Compressed
-                    ? QuanoFen.Patching.ChunkCodec.Decompress(compressedBytes, chunk.UncompressedLength)
-                    : compressedBytes;
+                    ? QuanoFen.Patching.ChunkCodec.Decompress(storedBytes, chunk.UncompressedLength)
+                    : storedBytes;
 
                 if (decoded.Length != chunk.UncompressedLength)
                 {
@@ -158,7 +158,7 @@ public sealed class ChunkDownloader
                     throw new InvalidDataException($"Chunk {chunk.Hash} failed hash verification.");
                 }
 
-                store.Put(chunk.Hash, compressedBytes);
+                store.Put(chunk.Hash, storedBytes);
                 return;
             }
             catch (OperationCanceledException)
